@@ -176,6 +176,8 @@ namespace Setup
 				{
 					downloadWebClient.DownloadFileCompleted += new AsyncCompletedEventHandler((s, e) =>
 					{
+						if (e.Error != null)
+							workspaceError = true;
 						lock (syncObj)
 							Monitor.Pulse(syncObj);
 					});
@@ -183,13 +185,15 @@ namespace Setup
 					if(!Directory.Exists(UserDataDir + "workspaces"))
 						Directory.CreateDirectory(UserDataDir + "workspaces");
 					
-					ThreadPool.QueueUserWorkItem(new WaitCallback(o =>
-					{
-						downloadWebClient.DownloadFileAsync(new Uri("https://www.ninjatrader.com/ninjatrader/nt8-setup/FennoBex/" + workspaceName), UserDataDir + @"workspaces\" + workspaceName);
-					}));
-					
 					lock(syncObj)
+					{
+						ThreadPool.QueueUserWorkItem(new WaitCallback(o =>
+						{
+							downloadWebClient.DownloadFileAsync(new Uri("https://www.ninjatrader.com/ninjatrader/nt8-setup/FennoBex/" + workspaceName), UserDataDir + @"workspaces\" + workspaceName);
+						}));
+						
 						Monitor.Wait(syncObj);
+					}
 				}
 				catch
 				{
@@ -217,8 +221,10 @@ namespace Setup
 				try
 				{
 					string commissionName = "FennoBex.xml";
+					Exception commissionError = null;
 					downloadWebClient.DownloadFileCompleted += new AsyncCompletedEventHandler((s, e) =>
 					{
+						commissionError = e.Error;
 						lock (syncObj)
 							Monitor.Pulse(syncObj);
 					});
@@ -229,13 +235,18 @@ namespace Setup
 					if(!Directory.Exists(UserDataDir + @"templates\commission"))
 						Directory.CreateDirectory(UserDataDir + @"templates\Commission");
 					
-					ThreadPool.QueueUserWorkItem(new WaitCallback(o =>
-					{
-						downloadWebClient.DownloadFileAsync(new Uri("https://www.ninjatrader.com/ninjatrader/nt8-setup/FennoBex/" + commissionName), UserDataDir + @"templates\Commission\" + commissionName);
-					}));
-					
 					lock(syncObj)
+					{
+						ThreadPool.QueueUserWorkItem(new WaitCallback(o =>
+						{
+							downloadWebClient.DownloadFileAsync(new Uri("https://www.ninjatrader.com/ninjatrader/nt8-setup/FennoBex/" + commissionName), UserDataDir + @"templates\Commission\" + commissionName);
+						}));
+						
 						Monitor.Wait(syncObj);
+					}
+					
+					if (commissionError != null)
+						throw commissionError;
 				}
 				catch
 				{
