@@ -384,7 +384,7 @@ namespace Setup
 		private void OnLoaded(object sender, RoutedEventArgs e)
 		{
 			// prepare for secure connection
-			ServicePointManager.SecurityProtocol = (SecurityProtocolType)(SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12);
+			ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
 			using (installerWebClient = new WebClient())
 			{
                 installerWebClient.DownloadFileCompleted += new AsyncCompletedEventHandler(OnDownloadCompleted);
