@@ -309,14 +309,14 @@ namespace Setup
 			            localKey = localKey.OpenSubKey("Wow6432Node");
 
 			        localKey = localKey.OpenSubKey("NinjaTrader, LLC");
-			        localKey = localKey.OpenSubKey("NinjaTrader " + "8");
+			        localKey = localKey.OpenSubKey("NinjaTrader 8");
 			        return (string)localKey.GetValue("InstallDir");
 			    }
 			    catch (Exception)
 			    {
 			        return (Environment.Is64BitOperatingSystem ? 
 			            Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86) : 
-			            Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles)) + @"\NinjaTrader " + "8" + @"\";
+			            Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles)) + @"\NinjaTrader 8\";
 				}
 			}
 		}
