@@ -109,52 +109,52 @@ namespace Setup
 			dialog.ShowDialog();
 			if (dialog.DialogResult != null && dialog.DialogResult == true)
 			{
-				XDocument configFile = new XDocument();
+				XDocument connectionDocument = new XDocument();
 				
-				configFile.Add(new XElement("NinjaTraderRithmicOptions"));
-				XElement config = configFile.Element("NinjaTraderRithmicOptions");
+				connectionDocument.Add(new XElement("NinjaTraderRithmicOptions"));
+				XElement connectionOptions = connectionDocument.Element("NinjaTraderRithmicOptions");
 				
-				config.Add(new XElement("CanManageOrders"));
-				config.Element("CanManageOrders").Value = "true";
+				connectionOptions.Add(new XElement("CanManageOrders"));
+				connectionOptions.Element("CanManageOrders").Value = "true";
 				
-				config.Add(new XElement("ConnectOnStartup"));
-				config.Element("ConnectOnStartup").Value = "true";
+				connectionOptions.Add(new XElement("ConnectOnStartup"));
+				connectionOptions.Element("ConnectOnStartup").Value = "true";
 				
-				config.Add(new XElement("IsHdsEnabled"));
-				config.Element("IsHdsEnabled").Value = "false";
+				connectionOptions.Add(new XElement("IsHdsEnabled"));
+				connectionOptions.Element("IsHdsEnabled").Value = "false";
 				
-				config.Add(new XElement("Mode"));
-				config.Element("Mode").Value = "Live";
+				connectionOptions.Add(new XElement("Mode"));
+				connectionOptions.Element("Mode").Value = "Live";
 				
-				config.Add(new XElement("RunAsProcess"));
-				config.Element("RunAsProcess").Value = "false";
+				connectionOptions.Add(new XElement("RunAsProcess"));
+				connectionOptions.Element("RunAsProcess").Value = "false";
 				
-				config.Add(new XElement("TypeName"));
-				config.Element("TypeName").Value = "NinjaTrader.Cbi.NinjaTraderRithmicOptions";
+				connectionOptions.Add(new XElement("TypeName"));
+				connectionOptions.Element("TypeName").Value = "NinjaTrader.Cbi.NinjaTraderRithmicOptions";
 				
-				config.Add(new XElement("Name"));
-				config.Element("Name").Value = "FennoBexConnection";
+				connectionOptions.Add(new XElement("Name"));
+				connectionOptions.Element("Name").Value = "FennoBexConnection";
 				
-				config.Add(new XElement("Password"));
-				config.Element("Password").Value = dialog.Password;
+				connectionOptions.Add(new XElement("Password"));
+				connectionOptions.Element("Password").Value = dialog.Password;
 				
-				config.Add(new XElement("Provider"));
-				config.Element("Provider").Value = "Provider19";
+				connectionOptions.Add(new XElement("Provider"));
+				connectionOptions.Element("Provider").Value = "Provider19";
 				
-				config.Add(new XElement("User"));
-				config.Element("User").Value = dialog.Username;
+				connectionOptions.Add(new XElement("User"));
+				connectionOptions.Element("User").Value = dialog.Username;
 
-				config.Add(new XElement("Ibs"));
+				connectionOptions.Add(new XElement("Ibs"));
 				
-				config.Add(new XElement("RithmicConnection"));
-				config.Element("RithmicConnection").Value = "FennoBexPaperTrading";
+				connectionOptions.Add(new XElement("RithmicConnection"));
+				connectionOptions.Element("RithmicConnection").Value = "FennoBexPaperTrading";
 												
 				MethodInfo setConnectionMethod = installHelper.GetMethod("AddConnection");
 				if (setConnectionMethod != null)
 				{
 					try
 					{
-						setConnectionMethod.Invoke(null, new object[] { config });
+						setConnectionMethod.Invoke(null, new object[] { connectionOptions });
 					}
 					catch (Exception ex)
 					{
